@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Text;
 using Microsoft.VisualBasic.FileIO;
 
@@ -28,7 +29,7 @@ public long Total => Opened + Destroyed;
         var csv = new StringBuilder().Append(BackupColumns).Append("\r\n");
         // Optional dates format as empty fields when null, and the last column stays empty on the
         // summary row.
-        csv.Append(FormattableString.Invariant(
+        csv.Append(string.Create(CultureInfo.InvariantCulture,
             $"{StartedAt.ToLocalTime():O},{SavedAt.ToLocalTime():O},{Opened},{Destroyed},{Total},{replayKeys.Count}," +
             $"{ReplaysCoveredThrough:O},{HudOpeningsThrough:O},")).Append("\r\n");
         // Ordinal ordering makes the same key set always produce identical CSV text.

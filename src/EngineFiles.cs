@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Compression;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -70,6 +71,34 @@ internal sealed class EngineFiles
             }
             return _hudPath = Path.Combine(directory, "hud-capture.exe");
         }
+    }
+
+    /// <summary>
+    /// The downloaded replay decoder package, installed under the data folder; null while it can't
+    /// be had, and then no new download is tried for 30 seconds.
+    /// </summary>
+    public async Task<string?> GetDownloadedDecoderDirectoryAsync(CancellationToken cancellationToken)
+    {
+        await _decoderGate.WaitAsync(cancellationToken);
+        try
+        {
+            var directory = _decoderDirectory ?? Path.Combine(_dataDirectory, "engine", ReplayDecoderPackage.DirectoryName);
+            if (MatchesManifest(directory, ReplayDecoderPackage.Hashes)) return _decoderDirectory = directory;
+            if (DateTimeOffset.UtcNow < _decoderRetryAfter) return null;
+            try
+            {
+                var archive = await ReplayDecoderPackage.DownloadAsync(cancellationToken);
+                return _decoderDirectory = Install(directory, ReplayDecoderPackage.Hashes, folder =>
+                    ReplayDecoderPackage.Extract(archive, folder));
+            }
+            catch (Exception exception) when (!cancellationToken.IsCancellationRequested && exception is
+                HttpRequestException or IOException or OperationCanceledException or UnauthorizedAccessException)
+            {
+                _decoderRetryAfter = DateTimeOffset.UtcNow.AddSeconds(30);
+                return null;
+            }
+        }
+        finally { _decoderGate.Release(); }
     }
 
     private static Stream Resource(string name) =>

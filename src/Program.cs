@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -30,3 +31,46 @@ internal sealed record MonitorStatus(
 internal sealed record ReplayHistorySummary(
     int Matches, long Opened, long Destroyed, long TeammateOpened, int AlreadyCounted,
     int CoveredByBackup, int Excluded, int Unavailable, int MissingCodec);
+
+internal static class Program
+{
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        var localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var dataDirectory = Path.Combine(localData, "DalviLia", "ChestCounter");
+        bool minimized = false, desktopCounter = false, skipUpdateOnce = false;
+        for (var i = 0; i < args.Length; i++)
+        {
+            switch (args[i])
+            {
+                case "--data-dir" when i + 1 < args.Length: dataDirectory = Path.GetFullPath(args[++i]); break;
+                case "--start-minimized": minimized = true; break;
+                case "--show-desktop": desktopCounter = true; break;
+                case "--skip-update-once": skipUpdateOnce = true; break;
+            }
+        }
+        CounterSession session;
+        try
+        {
+            session = new CounterSession(dataDirectory, Path.Combine(localData, "FortniteGame", "Saved", "Demos"));
+        }
+        catch (Exception error) when (error is InvalidDataException or JsonException)
+        {
+            // The state file is left as it is, so the totals in it can still be recovered.
+            MessageBox.Show(
+                LocalText.Pick(LocalText.DefaultLanguage, "集計データを読み取れません。", "The saved counts could not be read.") +
+                "\n" + Path.Combine(dataDirectory, "hybrid-state.json") + "\n\n" + error.Message,
+                "DalviLia 宝箱カウンター", MessageBoxButton.OK, MessageBoxImage.Error);
+            return 1;
+        }
+        var engine = new EngineFiles(dataDirectory);
+        var application = new Application();
+        var window = new MainWindow(session, new ReplayMonitor(session, new ReplayAnalyzer(engine)),
+            new ScreenMonitor(session, engine), allowAutomaticUpdates: !skipUpdateOnce);
+        if (minimized) window.WindowState = WindowState.Minimized;
+        window.Show();
+        if (desktopCounter) window.RestoreDesktopCounter();
+        return application.Run(window);
+    }
+}
