@@ -48,7 +48,7 @@ internal sealed class AppUpdateClient : IDisposable
     {
         var bytes = await _client.GetByteArrayAsync(manifest.Download, token);
         if (!string.Equals(Convert.ToHexStringLower(SHA256.HashData(bytes)), manifest.Sha256, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidDataException("The downloaded update failed verification.");
+            throw new CryptographicException("The downloaded update failed verification.");
         var directory = Directory.CreateDirectory(Path.Combine(dataDirectory, "updates", Version.Parse(manifest.Version).ToString()));
         var executable = Path.Combine(directory.FullName, "ChestCounter.exe");
         await File.WriteAllBytesAsync(executable, bytes, token);

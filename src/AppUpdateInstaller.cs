@@ -58,6 +58,45 @@ internal static class AppUpdateInstaller
         }
     }
 
+    /// <summary>
+    /// The helper's side of LaunchAsync, run from the downloaded executable as
+    /// `--apply-update &lt;install.json&gt;`: once the parent has exited, that executable replaces
+    /// the target, which is then restarted; on any failure the previous build is put back.
+    /// </summary>
+    public static async Task ApplyAsync(string jobPath, string executable)
+    {
+        var job = JsonSerializer.Deserialize<AppUpdateJob>(await File.ReadAllTextAsync(jobPath), AppUpdateClient.JsonOptions)
+            ?? throw new InvalidDataException("The update job is empty.");
+        Directory.CreateDirectory(Path.Combine(job.DataDirectory, "updates"));
+        await File.WriteAllTextAsync(Path.Combine(Path.GetDirectoryName(jobPath)!, "ready"), job.Nonce);
+        try
+        {
+            using var parent = Process.GetProcessById(job.ParentPid);
+            if (parent.StartTime.ToUniversalTime().Ticks == job.ParentStartedUtcTicks) await parent.WaitForExitAsync();
+        }
+        // The parent has already exited.
+        catch (Exception error) when (error is ArgumentException or InvalidOperationException) { }
+        var previous = job.Target + ".previous";
+        var copied = false;
+        try
+        {
+            if (await HashAsync(job.Target, CancellationToken.None) != job.PreviousSha256)
+                throw new InvalidDataException("Application changed before the update.");
+            File.Copy(job.Target, previous, true);
+            copied = true;
+            File.Copy(executable, job.Target, true);
+            await StartAppAsync(job, job.Manifest.Sha256);
+            await WriteResultAsync(job, "installed");
+        }
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException
+            or System.ComponentModel.Win32Exception)
+        {
+            if (copied) File.Copy(previous, job.Target, true);
+            await WriteResultAsync(job, "failed");
+            await StartAppAsync(job, job.PreviousSha256);
+        }
+    }
+
     private static async Task StartAppAsync(AppUpdateJob job, string expectedSha256)
     {
         // Refuses to relaunch unless the target matches the expected hash, so a file changed after

@@ -92,7 +92,8 @@ internal sealed class EngineFiles
                     ReplayDecoderPackage.Extract(archive, folder));
             }
             catch (Exception exception) when (!cancellationToken.IsCancellationRequested && exception is
-                HttpRequestException or IOException or OperationCanceledException or UnauthorizedAccessException)
+                HttpRequestException or IOException or InvalidDataException or OperationCanceledException or
+                UnauthorizedAccessException)
             {
                 _decoderRetryAfter = DateTimeOffset.UtcNow.AddSeconds(30);
                 return null;

@@ -37,6 +37,20 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
+        if (args is ["--apply-update", var job])
+        {
+            // The update helper opens no window; a failure is left in result.json for the next start.
+            try
+            {
+                AppUpdateInstaller.ApplyAsync(job, Environment.ProcessPath!).GetAwaiter().GetResult();
+                return 0;
+            }
+            catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException
+                or JsonException or System.ComponentModel.Win32Exception)
+            {
+                return 1;
+            }
+        }
         var localData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         var dataDirectory = Path.Combine(localData, "DalviLia", "ChestCounter");
         bool minimized = false, desktopCounter = false, skipUpdateOnce = false;
