@@ -74,7 +74,7 @@ internal static class Program
             // The state file is left as it is, so the totals in it can still be recovered.
             MessageBox.Show(
                 LocalText.Pick(LocalText.DefaultLanguage, "集計データを読み取れません。", "The saved counts could not be read.") +
-                "\n" + Path.Combine(dataDirectory, "hybrid-state.json") + "\n\n" + error.Message,
+                "\n" + dataDirectory + "\n\n" + error.Message,
                 "DalviLia 宝箱カウンター", MessageBoxButton.OK, MessageBoxImage.Error);
             return 1;
         }

@@ -34,27 +34,31 @@ public sealed class CountBackupTests : IDisposable
         Assert.Equal(read.SavedAt, read.ReplaysCoveredThrough);
     }
 
+    // A total that does not add up, a save before the start, a signed count, another header, a
+    // row after the summary.
     [Theory]
-    [InlineData("total does not add up", "4,1,6", null)]
-    [InlineData("saved before started", "4,1,5", "swap")]
-    [InlineData("signed count", "-4,1,-3", null)]
-    [InlineData("wrong header", null, "header")]
-    [InlineData("trailing row", null, "extra")]
-    public void SummaryCsvIsRefused(string reason, string? counts, string? change)
+    [InlineData("4,1,6", null)]
+    [InlineData("4,1,5", "swap")]
+    [InlineData("-4,1,-3", null)]
+    [InlineData(null, "header")]
+    [InlineData(null, "extra")]
+    public void SummaryCsvIsRefused(string? counts, string? change)
     {
         var (started, saved) = ("2026-11-01T10:00:00.0000000+00:00", "2026-11-01T12:00:00.0000000+00:00");
         if (change == "swap") (started, saved) = (saved, started);
         var header = change == "header" ? "started,reset,opened,destroyed,total" : "started_at,reset_at,opened_chests,destroyed_chests,total_chests";
         var text = $"{header}\r\n{started},{saved},{counts ?? "4,1,5"}\r\n" + (change == "extra" ? "x,y,1,1,2\r\n" : "");
         File.WriteAllText(_path, text);
-        Assert.True(Assert.Throws<InvalidDataException>(() => CountBackup.Read(_path)) is not null, reason);
+        Assert.Throws<InvalidDataException>(() => CountBackup.Read(_path));
     }
 
+    // A replay count that differs from the rows, the same key twice in another casing, a key that
+    // is not hex.
     [Theory]
-    [InlineData("replay count differs from rows", 3, null)]
-    [InlineData("same key twice in other casing", 2, "upper")]
-    [InlineData("key that is not hex", 2, "bad")]
-    public void FullCsvIsRefused(string reason, int count, string? change)
+    [InlineData(3, null)]
+    [InlineData(2, "upper")]
+    [InlineData(2, "bad")]
+    public void FullCsvIsRefused(int count, string? change)
     {
         var key = new string('c', 32);
         var second = change switch { "upper" => key.ToUpperInvariant(), "bad" => new string('z', 32), _ => new string('d', 32) };
@@ -62,6 +66,6 @@ public sealed class CountBackupTests : IDisposable
             $"2026-11-01T10:00:00.0000000+00:00,2026-11-01T12:00:00.0000000+00:00,4,1,5,{count},,,\r\n" +
             $",,,,,,,,replay:{key}\r\n,,,,,,,,replay:{second}\r\n";
         File.WriteAllText(_path, text);
-        Assert.True(Assert.Throws<InvalidDataException>(() => CountBackup.Read(_path)) is not null, reason);
+        Assert.Throws<InvalidDataException>(() => CountBackup.Read(_path));
     }
 }
