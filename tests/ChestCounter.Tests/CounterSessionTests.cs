@@ -83,6 +83,24 @@ public sealed class CounterSessionTests : IDisposable
     }
 
     [Fact]
+    public void OpeningsARestoredBackupCountedFromTheScreenAreNotAddedAgain()
+    {
+        var session = Open();
+        session.SetScreenMode(true);
+        session.RecordOpenings(4);
+        var csv = Path.Combine(_data, "backup.csv");
+        session.StartNew(csv);
+        session.SetScreenMode(false);
+        var backup = CountBackup.Read(csv);
+        Assert.NotNull(backup.HudOpeningsThrough);
+        session.Restore(backup);
+        // The replay overlaps the screen-counted period the backup covers.
+        Assert.Equal(new ReplayAddition(0, 2, 0), session.RecordReplay(session.Read().Scope, Key, 5, 2, 0,
+            backup.StartedAt, backup.SavedAt, null, 1000));
+        Assert.Equal(6, session.Read().ChestTotal);
+    }
+
+    [Fact]
     public void FailedCsvWriteLeavesTheTotals()
     {
         var session = Open();

@@ -51,25 +51,28 @@ public sealed class ReplayMonitorTests : IDisposable
     public async Task HistoryCountSortsOlderReplaysIntoItsSummary()
     {
         var (session, monitor) = Start();
-        var earlier = DateTime.UtcNow.AddHours(-1);
+        var now = DateTime.UtcNow;
         var counted = Guid.NewGuid();
-        foreach (var (name, branch, guid) in new[]
+        // A restored backup that counted one replay and covers replays through the end of November.
+        var coveredThrough = new DateTimeOffset(2026, 11, 30, 0, 0, 0, TimeSpan.Zero);
+        session.Restore(new CountBackup(coveredThrough.AddDays(-29), coveredThrough, 1, 0,
+            [Convert.ToHexStringLower(counted.ToByteArray())], coveredThrough, null));
+        foreach (var (name, branch, guid, written) in new[]
         {
-            ("counted.replay", "++Fortnite+Release-43.10-CL-1", counted),
-            ("unsupported.replay", "++Fortnite+Release-42.00-CL-1", Guid.NewGuid()),
+            ("covered.replay", "++Fortnite+Release-43.10-CL-1", Guid.NewGuid(), coveredThrough.UtcDateTime.AddDays(-1)),
+            ("counted.replay", "++Fortnite+Release-43.10-CL-1", counted, now.AddMinutes(-10)),
+            ("unsupported.replay", "++Fortnite+Release-42.00-CL-1", Guid.NewGuid(), now.AddMinutes(-10)),
         })
         {
             var path = Path.Combine(_demos, name);
             ReplayFiles.Write(path, branch, guid, compressed: false);
-            File.SetLastWriteTimeUtc(path, earlier);
+            File.SetLastWriteTimeUtc(path, written);
         }
         File.WriteAllText(Path.Combine(_demos, "broken.replay"), "not a replay");
-        File.SetLastWriteTimeUtc(Path.Combine(_demos, "broken.replay"), earlier);
-        var key = Convert.ToHexStringLower(counted.ToByteArray());
-        session.RecordReplay(session.Read().Scope, key, 1, 0, 0, earlier, earlier, null, 1000);
+        File.SetLastWriteTimeUtc(Path.Combine(_demos, "broken.replay"), now.AddMinutes(-10));
 
         var summary = await monitor.CountHistoryAsync(new Progress<(int, int)>(), CancellationToken.None);
-        Assert.Equal(new ReplayHistorySummary(0, 0, 0, 0, AlreadyCounted: 1, 0, 0, Unavailable: 2, 0), summary);
+        Assert.Equal(new ReplayHistorySummary(0, 0, 0, 0, AlreadyCounted: 1, CoveredByBackup: 1, 0, Unavailable: 2, 0), summary);
     }
 }
 
