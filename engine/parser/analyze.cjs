@@ -165,4 +165,4 @@ async function main() {
 
 if (require.main === module) main();
 
-module.exports = { countChests, headerStatus, isBattleRoyale, releaseOf };
+module.exports = { countChests };

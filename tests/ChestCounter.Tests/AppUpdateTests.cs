@@ -1,11 +1,9 @@
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Hosting;
 
 namespace DalviLia.ChestCounter.Tests;
 
