@@ -13,16 +13,11 @@ if (args is ["--frames", var language])
     // The chest notification as the game words it in each language.
     var notification = language == "en" ? "Search chests" : "宝箱を物色";
     Console.Out.WriteLine("status\tactive");
-    Console.Out.Flush();
     var wasShown = false;
     while (Console.In.ReadLine() is { } frame)
     {
         var shown = frame.Contains(notification, StringComparison.OrdinalIgnoreCase);
-        if (shown && !wasShown)
-        {
-            Console.Out.WriteLine("open\t1");
-            Console.Out.Flush();
-        }
+        if (shown && !wasShown) Console.Out.WriteLine("open\t1");
         wasShown = shown;
     }
     return 0;
@@ -30,7 +25,6 @@ if (args is ["--frames", var language])
 if (args is ["--live", var pid, _] && int.TryParse(pid, out var parentId))
 {
     Console.Out.WriteLine("status\tunavailable");
-    Console.Out.Flush();
     try
     {
         using var parent = Process.GetProcessById(parentId);
