@@ -233,7 +233,9 @@ internal sealed class ReplayMonitor
         foreach (var file in files)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // A file can be deleted between listing and reading.
+            // A file can be deleted between listing and reading; the listing's cached state is
+            // refreshed to see it.
+            file.Refresh();
             if (!file.Exists)
             {
                 continue;
