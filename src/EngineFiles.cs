@@ -115,8 +115,13 @@ internal sealed class EngineFiles
         Directory.CreateDirectory(temporary);
         extract(temporary);
         if (!MatchesManifest(temporary, hashes)) throw new IOException("The extracted worker failed verification.");
-        // If another copy appeared meanwhile, the verified temp folder is used instead of
-        // overwriting it.
+        // A copy that fails verification is replaced; if a verified copy appeared meanwhile, or the
+        // bad one can't be removed, the verified temp folder is used instead of overwriting it.
+        try
+        {
+            if (Path.Exists(destination) && !MatchesManifest(destination, hashes)) Directory.Delete(destination, true);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
         if (Path.Exists(destination)) return temporary;
         Directory.Move(temporary, destination);
         return destination;
