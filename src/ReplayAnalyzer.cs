@@ -11,14 +11,14 @@ namespace DalviLia.ChestCounter;
 
 internal sealed class ReplayAnalyzer
 {
-	private EngineFiles ei;
+	private EngineFiles _engine;
 	private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 	private const int MaxChunkSize = 64 * 1024 * 1024;
 	private const int MaxResultSize = 4096;
 
 	public ReplayAnalyzer(EngineFiles engine)
 	{
-		ei = engine;
+		_engine = engine;
 	}
 
 	public async Task<ReplayResult> AnalyzeAsync(string replayPath, string decoderFile,
@@ -27,7 +27,7 @@ internal sealed class ReplayAnalyzer
 		Process? decoder = null;
 		FileStream? codec = null;
 		cancellationToken.ThrowIfCancellationRequested();
-		var engine = ei.GetReplayDirectory();
+		var engine = _engine.GetReplayDirectory();
 		cancellationToken.ThrowIfCancellationRequested();
 		using var worker = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 		// Applies to the whole parse, including decoder start and the package download.
@@ -39,7 +39,7 @@ internal sealed class ReplayAnalyzer
 		var parserErrors = parser.StandardError.BaseStream.CopyToAsync(Stream.Null);
 		Task? decoderErrors = null;
 		CancellationTokenRegistration decoderStop = default;
-		object? failure = null;
+		Exception? failure = null;
 		ReplayResult? result = null;
 		try {
 			try {
@@ -49,14 +49,14 @@ internal sealed class ReplayAnalyzer
 				var input = parser.StandardInput.BaseStream;
 				while (true) {
 					await output.ReadExactlyAsync(size, stop);
-					var input_size = BinaryPrimitives.ReadUInt32LittleEndian(size);
-					var output_size = BinaryPrimitives.ReadUInt32LittleEndian(size.AsSpan(4));
+					var inputSize = BinaryPrimitives.ReadUInt32LittleEndian(size);
+					var outputSize = BinaryPrimitives.ReadUInt32LittleEndian(size.AsSpan(4));
 					// A header with input size 0 ends the stream: output size is then the JSON
 					// result length, from 1 to MaxResultSize bytes.
-					if (input_size == 0) {
-						if (output_size is <= 0 or > MaxResultSize)
+					if (inputSize == 0) {
+						if (outputSize is <= 0 or > MaxResultSize)
 							throw new InvalidDataException("Invalid replay result size.");
-						var jsonBytes = new byte[(int) output_size];
+						var jsonBytes = new byte[(int) outputSize];
 						await output.ReadExactlyAsync(jsonBytes, stop);
 						// Waits for the parser to exit before the result is trusted, so a non-zero
 						// exit code still fails the call even after a well-formed result was read.
@@ -78,7 +78,7 @@ internal sealed class ReplayAnalyzer
 					}
 					// Both sizes are unsigned, so the casts to int below stay positive because the
 					// limit is 64 MiB.
-					if (input_size > MaxChunkSize || output_size is <= 0 or > MaxChunkSize)
+					if (inputSize > MaxChunkSize || outputSize is <= 0 or > MaxChunkSize)
 						throw new InvalidDataException("Invalid compressed replay chunk size.");
 					if (decoder == null) {
 						codec = FortniteReplayCodec.Open(decoderFile);
@@ -90,7 +90,7 @@ internal sealed class ReplayAnalyzer
 								Path.Combine(engine, "decoder"));
 							start.ArgumentList.Add(codec.Name);
 						} else {
-							var packageDirectory = await ei.GetDownloadedDecoderDirectoryAsync(stop);
+							var packageDirectory = await _engine.GetDownloadedDecoderDirectoryAsync(stop);
 							if (packageDirectory == null) {
 								// Leaves the loop with a status result; the finally steps below
 								// still kill the parser.
@@ -103,13 +103,13 @@ internal sealed class ReplayAnalyzer
 						decoderStop = stop.Register(() => KillIfRunning(decoder));
 						decoderErrors = decoder.StandardError.BaseStream.CopyToAsync(Stream.Null);
 					}
-					var codec_input = decoder.StandardInput.BaseStream;
-					// The decoder receives the same 8-byte header, followed by exactly input_size
-					// compressed bytes, and must answer with exactly output_size bytes.
-					await codec_input.WriteAsync(size, stop);
-					await CopyExactlyAsync(output, codec_input, copy, (int) input_size, stop);
-					await codec_input.FlushAsync(stop);
-					await CopyExactlyAsync(decoder.StandardOutput.BaseStream, input, copy, (int) output_size, stop);
+					var codecInput = decoder.StandardInput.BaseStream;
+					// The decoder receives the same 8-byte header, followed by exactly inputSize
+					// compressed bytes, and must answer with exactly outputSize bytes.
+					await codecInput.WriteAsync(size, stop);
+					await CopyExactlyAsync(output, codecInput, copy, (int) inputSize, stop);
+					await codecInput.FlushAsync(stop);
+					await CopyExactlyAsync(decoder.StandardOutput.BaseStream, input, copy, (int) outputSize, stop);
 					await input.FlushAsync(stop);
 				}
 			} catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) {
@@ -131,18 +131,17 @@ internal sealed class ReplayAnalyzer
 				// Drops the kill registration before disposal so the callback cannot touch a
 				// disposed process.
 				decoderStop.Dispose();
-				var activeDecoder = decoder;
 				try {
 					await StopAsync(decoder, decoderErrors!);
 				} finally {
-					activeDecoder.Dispose();
+					decoder.Dispose();
 				}
 			}
 		} finally {
 			codec?.Dispose();
 		}
 		if (failure != null)
-			ExceptionDispatchInfo.Capture((Exception) failure).Throw();
+			ExceptionDispatchInfo.Capture(failure).Throw();
 		return result!;
 	}
 
