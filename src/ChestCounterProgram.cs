@@ -33,7 +33,7 @@ internal sealed record CounterState(
 
     public int? LastMatchDestroyed { get; init; }
 
-    public int OverlayPort { get; init; } = 43180;
+    public int OverlayPort { get; init; } = LocalOverlayServer.DefaultPort;
 
     public string? Language { get; init; }
 

@@ -574,7 +574,7 @@ public partial class MainWindow : Window
     {
         if (_history is not null || _closing) return;
         var title = T("Fortniteの解凍用ファイルを選択", "Choose the Fortnite decoder file");
-        const string name = "oo2core_5_win64.dll";
+        const string name = FortniteReplayCodec.FileName;
         var picker = new Microsoft.Win32.OpenFileDialog
         {
             Title = title,
