@@ -1,14 +1,6 @@
-using System.Buffers;
 using System.IO;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.Win32;
 
 namespace DalviLia.ChestCounter;
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Formats.Tar;
 using System.Security.Cryptography;
 using static System.Convert;
