@@ -33,27 +33,30 @@ internal static class AppUpdateInstaller
             desktopCounter);
         var path = Path.Combine(Path.GetDirectoryName(update.Executable)!, "install.json");
         await File.WriteAllTextAsync(path, JsonSerializer.Serialize(job, AppUpdateClient.JsonOptions), token)
-            .ConfigureAwait(false); var startInfo = new ProcessStartInfo(update.Executable) { UseShellExecute = false, CreateNoWindow = true };
+            .ConfigureAwait(false);
+        var startInfo = new ProcessStartInfo(update.Executable) { UseShellExecute = false, CreateNoWindow = true };
         startInfo.ArgumentList.Add("--apply-update"); startInfo.ArgumentList.Add(path);
         using var worker = Process.Start(startInfo) ?? throw new IOException("Could not start the update.");
         // Lowering priority is best effort; a denied change or a worker that already exited must
         // not abort the launch.
         try { worker.PriorityClass = ProcessPriorityClass.BelowNormal; } catch (System.ComponentModel.Win32Exception) { } catch (InvalidOperationException) when (worker.HasExited) { }
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token); timeout.CancelAfter(
-            TimeSpan.FromSeconds(60));
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
+        timeout.CancelAfter(TimeSpan.FromSeconds(60));
         try
         {
             var ready = Path.Combine(Path.GetDirectoryName(path)!, "ready");
             // The ready file must contain this job's nonce, so a leftover file from an earlier
             // attempt is not taken as readiness.
-            while (!File.Exists(ready) || await File.ReadAllTextAsync(ready, timeout.Token).ConfigureAwait(false) != job.Nonce) 
+            while (!File.Exists(ready) || await File.ReadAllTextAsync(ready, timeout.Token).ConfigureAwait(false) != job.Nonce)
             {
                 if (worker.HasExited)
                     throw new IOException("The update could not be prepared.");
                 await Task.Delay(100, timeout.Token).ConfigureAwait(false);
             }
         }
-        catch { if (!worker.HasExited) worker.Kill();
+        catch
+        {
+            if (!worker.HasExited) worker.Kill();
             throw;
         }
     }

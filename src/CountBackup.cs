@@ -21,7 +21,7 @@ internal sealed record CountBackup(DateTimeOffset StartedAt, DateTimeOffset Save
     /// numbers as doubles.
     /// </summary>
     private const long MaxTotal = 9_007_199_254_740_991;
-public long Total => Opened + Destroyed;
+    public long Total => Opened + Destroyed;
 
     public string ToCsv()
     {
